@@ -4,6 +4,8 @@
 import os, pty, sys, tty
 
 stream_file, link = sys.argv[1], sys.argv[2]
+with open(stream_file, "rb") as f:
+    stream = f.read()
 master, slave = pty.openpty()
 tty.setraw(slave)
 if os.path.lexists(link):
@@ -13,7 +15,6 @@ print("ready", flush=True)
 while True:
     command = os.read(master, 1024)
     print(repr(command), flush=True)
-    with open(stream_file, "rb") as f:
-        data = f.read()
+    data = stream
     while data:
         data = data[os.write(master, data):]
