@@ -113,7 +113,16 @@ namespace find_data.Util
                     {
                         if (currentGroupBlockNums.Count > 0)
                         {
-                            SaveGroupToCsv(currentGroupLines, currentGroupBlockNums);
+                            // A failed save is logged and the group dropped, so the lines after it
+                            // are still handled and none is parsed twice.
+                            try
+                            {
+                                SaveGroupToCsv(currentGroupLines, currentGroupBlockNums);
+                            }
+                            catch (Exception ex)
+                            {
+                                Console.WriteLine("[Save Error] " + ex.Message);
+                            }
                         }
                         currentGroupLines.Clear();
                         currentGroupBlockNums.Clear();

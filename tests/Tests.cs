@@ -121,6 +121,21 @@ namespace find_data.Util.Tests
         }
 
         [Fact]
+        public void StreamEnd_FailedSaveKeepsLaterLinesAndDropsTheGroup()
+        {
+            string dir = Path.Combine(Directory.CreateTempSubdirectory().FullName, "missing");
+            using var board = new Board(Stream);
+            var serial = new SerialManager(board.Port) { StartPoint = 3, EndPoint = 4, SavePath = dir };
+            serial.Open();
+            Transfer(serial);
+            Directory.CreateDirectory(dir);
+            Transfer(serial);
+            serial.Close();
+            string[] rows = File.ReadAllLines(Path.Combine(dir, "block_3_4.csv"));
+            Assert.Equal(new[] { "2,2,2,2,2,2,2,2,2", "3,3,3,3,3,3,3,3,3", "4,4,4,4,4,4,4,4,4" }, rows[8..]);
+        }
+
+        [Fact]
         public void Progress_ReportsBlocksInRangeAndPercentsWhileReceiving()
         {
             using var board = new Board(Stream);
